@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Playwright;
 
 internal static class Program
 {
-    private static async System.Threading.Tasks.Task<int> Main(string[] args)
+    private static async Task<int> Main(string[] args)
     {
         if (!TryParseArguments(args, out ConvertOptions options, out string? error))
         {
